@@ -1,5 +1,4 @@
 using Common;
-using Foundation.Logging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -1503,6 +1502,6 @@ namespace PcUninstaller
             }
         }
 
-        public string GetText(string label, string[] variables) => localizationHandler.GetText(label, variables);
+        public string GetText(string label, string[] variables = null) => localizationHandler.GetText(label, variables);
     }
 }
