@@ -1,0 +1,9 @@
+namespace Common
+{
+    /// <summary>
+    /// The client's access to the Windows Credential Manager.
+    /// </summary>
+    public class WindowsCredentialManagerHelper
+    {
+    }
+}
