@@ -97,8 +97,8 @@ namespace PcUninstaller
                             }
                             share.ArchivedFullName = "FilesMissingFolder";
                             // For long paths, the public name is whatever is left of the .RFMETA
-                            // path once the upload name and the extension are removed.
-                            share.PublicName = rfmetaPath.Replace(share.UploadName, "").Replace(".RFMETA", "");
+                            // file name once the upload name and the extension are removed.
+                            share.PublicName = Path.GetFileName(rfmetaPath).Replace(share.UploadName, "").Replace(".RFMETA", "");
                         }
                         else
                         {
@@ -616,8 +616,16 @@ namespace PcUninstaller
                     else if (!(folder.EndsWith("Logs")))
 
                     {
-                        WriteTolog($"Deleting folder: {folder}");
-                        Directory.Delete(folder, true);
+                        try
+                        {
+                            WriteTolog($"Deleting folder: {folder}");
+                            Directory.Delete(folder, true);
+                        }
+                        catch (Exception e)
+                        {
+                            failedList.Add(1);
+                            WriteTolog("FAIL: Removing folder from InstallationLocation: " + InstallationLocation + " threw exection: " + e.GetBaseException());
+                        }
                     }
                 }
             }
@@ -703,7 +711,7 @@ namespace PcUninstaller
             catch (Exception e)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Removing file from RfUserData: " + Config.FilePath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
+                WriteTolog("FAIL: Removing file from RfUserData: " + Config?.FilePath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
             }
         }
 
@@ -759,7 +767,7 @@ namespace PcUninstaller
             catch (Exception e)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Removing files from TempFilePath: " + Config.TempFilePath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
+                WriteTolog("FAIL: Removing files from TempFilePath: " + Config?.TempFilePath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
             }
         }
 
@@ -789,7 +797,7 @@ namespace PcUninstaller
             catch (Exception e)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Delete DeleteFileCacheFolder " + Config.TempFilePath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
+                WriteTolog("FAIL: Delete DeleteFileCacheFolder " + Config?.TempFilePath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
             }
         }
 
@@ -831,7 +839,7 @@ namespace PcUninstaller
             catch (Exception e)
             {
                 failedList.Add(1);
-                WriteTolog("FAIL: Delete DeleteLogRfFolder " + Config.UserConfigPath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
+                WriteTolog("FAIL: Delete DeleteLogRfFolder " + Config?.UserConfigPath + System.Environment.NewLine + " threw exection: " + e.GetBaseException());
             }
         }
 
@@ -962,10 +970,8 @@ namespace PcUninstaller
                                 {
                                     var value = subRegKey.GetValue(valueName);
                                     // Any mount point that has a string value equal to the
-                                    // client's NetName is deleted as a whole. A non-string value
-                                    // throws here, and the catch in RemoveRegistryKeys ends the
-                                    // whole scan.
-                                    if (value != null && (string)value == this._configurationManager.Configuration.NetName)
+                                    // client's NetName is deleted as a whole.
+                                    if (value is string && (string)value == this._configurationManager.Configuration.NetName)
                                     {
                                         mountPoint.DeleteSubKeyTree(subkey);
                                         break;
@@ -1052,14 +1058,11 @@ namespace PcUninstaller
                 var registryPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\ShellIconOverlayIdentifiers\\";
 
                 // The overlay key is removed under both names, plain and with two leading spaces.
-                // The second name is tried only when the parent key cannot be opened.
                 WriteTolog("------ Calling DeleteRegistrySubKeyTree without spaces");
-                if (!DeleteRegistrySubKeyTree(registryPath, "FileIconOverlayHandler"))
-                {
-                    WriteTolog("------ Calling DeleteRegistrySubKeyTree with spaces");
-                    // try with 2 spaces
-                    DeleteRegistrySubKeyTree(registryPath, "  FileIconOverlayHandler");
-                }
+                DeleteRegistrySubKeyTree(registryPath, "FileIconOverlayHandler");
+                WriteTolog("------ Calling DeleteRegistrySubKeyTree with spaces");
+                // try with 2 spaces
+                DeleteRegistrySubKeyTree(registryPath, "  FileIconOverlayHandler");
                 WriteTolog($"UninstallFileIconOverlayHandler-> Deleted {registryPath}");
 
 
@@ -1245,11 +1248,10 @@ namespace PcUninstaller
         }
 
         /// <summary>
-        /// "/s" and "/abort" are flags and are stored as given. Any other argument takes the next
+        /// "/s" and "/abort" are flags and are stored lowercased. Any other argument takes the next
         /// one as its value, with a leading "/" stripped and both parts lowercased. A trailing
         /// identifier without a value throws IndexOutOfRange, and a repeated key throws on Add;
-        /// both return false. Keys are matched later exactly as stored, so "/abort" is recognised
-        /// only in lower case.
+        /// both return false.
         /// </summary>
         public bool InitializeParms()
         {
@@ -1262,7 +1264,7 @@ namespace PcUninstaller
                     var checkArg = args[i].ToLower();
                     if (checkArg.Equals("/s") || checkArg.Equals("/abort"))
 
-                        arguments.Add(args[i], string.Empty);
+                        arguments.Add(checkArg, string.Empty);
 
 
                     else if (i >= 0 && i < args.Length)
@@ -1295,16 +1297,16 @@ namespace PcUninstaller
 
         /// <summary>
         /// The log goes to a hidden RfUninstallerLogs folder at the root of the system drive, with
-        /// one file per run named by timestamp. LogPath is left as the directory path if the file
-        /// cannot be created.
+        /// one file per run named by timestamp. If the file cannot be created there, LogPath points
+        /// to a file of the same name in the temp folder.
         /// </summary>
         private static void CreateLogFile()
         {
+            string fileName = string.Format("NewIxreVexUninstallerLog{0}.txt", DateTime.Now.ToString("yyyy-MM-dd_HH_mm_ss"));
             try
             {
                 //the path of C:/
                 string Drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System));
-                string fileName = string.Format("NewIxreVexUninstallerLog{0}.txt", DateTime.Now.ToString("yyyy-MM-dd_HH_mm_ss"));
                 LogPath = Drive + @"RfUninstallerLogs\";
 
                 string fileLocation = (LogPath);
@@ -1327,6 +1329,7 @@ namespace PcUninstaller
             }
             catch (Exception e)
             {
+                LogPath = Path.Combine(Path.GetTempPath(), fileName);
                 MessageBox.Show("Unable to create log file:" + e.GetBaseException());
             }
         }
@@ -1376,8 +1379,8 @@ namespace PcUninstaller
         /// </summary>
         private static void UninstallServer(string strReg)
         {
-            RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-            regKey.DeleteSubKeyTree(strReg, false);
+            using (RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
+                regKey.DeleteSubKeyTree(strReg, false);
         }
 
         private static bool CheckServerIsUninstalled(string strReg)
@@ -1459,13 +1462,13 @@ namespace PcUninstaller
             if (arguments.ContainsKey("/abort"))
             {
                 WriteTolog("SelfDelete-> This is a abort: PcUninstaller marked for self Delete");
-                // For an abort, choice waits 3 seconds before deleting uninstall.exe, giving this
-                // process time to exit. Otherwise the whole installation folder is removed.
+                // choice waits 3 seconds before deleting, giving this process time to exit. For an
+                // abort only uninstall.exe is deleted; otherwise the whole installation folder.
                 Info.Arguments = "/C choice /C Y /N /D Y /T 3 & Del \"" + Path.Combine(InstallationLocation, @"FirstTime\uninstall.exe") + "\"";
             }
             else
             {
-                Info.Arguments = "/C rd /s /q \"" + InstallationLocation + "\"";
+                Info.Arguments = "/C choice /C Y /N /D Y /T 3 & rd /s /q \"" + InstallationLocation + "\"";
                 WriteTolog("SelfDelete-> Deleting InstallationLocation...");
 
             }
@@ -1473,7 +1476,7 @@ namespace PcUninstaller
             Info.WindowStyle = ProcessWindowStyle.Hidden;
             Info.CreateNoWindow = true;
             Info.FileName = "cmd.exe";
-            Process.Start(Info).WaitForExit();
+            Process.Start(Info);
             WriteTolog("SelfDelete-> Deleted Uninstaller or InstallationLocation");
         }
 

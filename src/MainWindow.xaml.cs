@@ -99,6 +99,7 @@ namespace PcUninstaller
             byte[] ba = null;
             var buffer = new byte[16 * 1024];
 
+            using (stream)
             using (var ms = new MemoryStream())
             {
                 int read;
@@ -177,7 +178,8 @@ namespace PcUninstaller
                 {
                     // The icon is re-encoded as PNG in memory because the window Icon needs a WPF
                     // ImageSource.
-                    using (var bitmap = System.Drawing.Icon.ExtractAssociatedIcon(icoPath).ToBitmap())
+                    using (var icon = System.Drawing.Icon.ExtractAssociatedIcon(icoPath))
+                    using (var bitmap = icon.ToBitmap())
                     {
                         var stream = new MemoryStream();
                         bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
