@@ -46,13 +46,13 @@ namespace PcUninstaller
         [DllImport("Kernel32.dll")]
         public static extern bool AttachConsole(int processId);
 
-        private void ReloadFilesCache(string configurationFilePath, string moveFilePath)
+        private void ReloadFilesCache(string fileCachePath, string moveFilePath)
         {
 
             string toUserCacheFolder = string.Empty;
             string fromCache;
             string toFileCachePath;
-            string fromCacheRfMetaFilePath = "";
+            string toRfMetaFilePath = "";
             string ext;
 
             WriteTolog("ReloadFilesCache Share starts!");
@@ -61,17 +61,15 @@ namespace PcUninstaller
                 toUserCacheFolder = Path.Combine(moveFilePath, "IxrevexFileCache", "FilesRecoverRFMetaMissingFile");
                 CreateDir(toUserCacheFolder);
 
-                string FileCache = Path.Combine(new string[] { configurationFilePath });
-                System.IO.Directory.GetDirectories(FileCache);
-                string source2 = FileCache;
-                List<string> files = new List<string>(System.IO.Directory.EnumerateFiles(FileCache, "*.RFMETA"));
+                System.IO.Directory.GetDirectories(fileCachePath);
+                List<string> files = new List<string>(System.IO.Directory.EnumerateFiles(fileCachePath, "*.RFMETA"));
 
 
                 foreach (var rfmetaPath in files)
                 {
                     fromCache = "";
                     toFileCachePath = "";
-                    fromCacheRfMetaFilePath = "";
+                    toRfMetaFilePath = "";
                     string fileName = "";
                     var share = new RfVirtualFile();
 
@@ -84,12 +82,12 @@ namespace PcUninstaller
                             // path. The name is the first 74 characters after the cache folder and
                             // its separator. If no cached file has that name, 73 characters are
                             // tried next, and the entry is skipped if neither exists.
-                            share.UploadName = rfmetaPath.Substring(source2.Length + 1, (74));
-                            fromCache = Path.Combine(source2, share.UploadName);
+                            share.UploadName = rfmetaPath.Substring(fileCachePath.Length + 1, 74);
+                            fromCache = Path.Combine(fileCachePath, share.UploadName);
                             if (!File.Exists(fromCache))
                             {
-                                share.UploadName = rfmetaPath.Substring(source2.Length + 1, (73));
-                                fromCache = Path.Combine(source2, share.UploadName);
+                                share.UploadName = rfmetaPath.Substring(fileCachePath.Length + 1, 73);
+                                fromCache = Path.Combine(fileCachePath, share.UploadName);
                                 if (!File.Exists(fromCache))
                                 {
                                     continue;
@@ -119,11 +117,11 @@ namespace PcUninstaller
                             // example, "abc-report.pdf.RFMETA" with PublicName "report.pdf" gives
                             // "abc".
                             fileNameWithoutRfMeta = !string.IsNullOrEmpty(fileNameWithoutRfMeta) ? fileNameWithoutRfMeta.Replace("-" + share.PublicName + ".RFMETA", "") : "";
-                            fromCache = Path.Combine(source2, fileNameWithoutRfMeta);
+                            fromCache = Path.Combine(fileCachePath, fileNameWithoutRfMeta);
                         }
                         else
                         {
-                            fromCache = Path.Combine(source2, share.UploadName);
+                            fromCache = Path.Combine(fileCachePath, share.UploadName);
                         }
 
                         if (!String.IsNullOrEmpty(share.ArchivedFullName))
@@ -149,7 +147,7 @@ namespace PcUninstaller
                         {
                             string moveto = Path.Combine(moveFilePath, "IxrevexFileCache", (!string.IsNullOrEmpty(share.ArchivedFullName) ? share.ArchivedFullName : "FilesMissingFolder"));
                             CreateDir(moveto);
-                            fromCacheRfMetaFilePath = Path.Combine(moveFilePath, "IxrevexFileCache", "FilesRecoverRFMetaMissingFile", share.PublicName + ".RFMETA");
+                            toRfMetaFilePath = Path.Combine(moveFilePath, "IxrevexFileCache", "FilesRecoverRFMetaMissingFile", share.PublicName + ".RFMETA");
                             // If the cached content is missing, only the metadata file is moved to
                             // FilesRecoverRFMetaMissingFile, so the entry can still be identified
                             // later.
@@ -169,7 +167,7 @@ namespace PcUninstaller
                             }
                             else
                             {
-                                MoveFileWithDuplicate(fileName, fromCacheRfMetaFilePath);
+                                MoveFileWithDuplicate(fileName, toRfMetaFilePath);
                             }
                         }
                         else
@@ -271,7 +269,7 @@ namespace PcUninstaller
         private List<int> failedList = new List<int>();
         private string rightClickMenuPath = string.Empty;
         private string fileLockOverlayPath = string.Empty;
-        private string fileLockSharShellPath = string.Empty;
+        private string sharpShellPath = string.Empty;
         private readonly SkinningLabels _skinningLabels;
         private readonly RegistryHelper _registryHelper;
         private readonly ClientPcConfigurationManager _configurationManager;
@@ -439,11 +437,10 @@ namespace PcUninstaller
         {
             try
             {
-                string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
-                string getFirstPath = GetParentPath(configPath);
-                getFirstPath = GetParentPath(getFirstPath);
-                WriteTolog("GetInstallationPath -> path: " + getFirstPath);
-                return getFirstPath;
+                string installationPath = GetParentPath(AppDomain.CurrentDomain.BaseDirectory);
+                installationPath = GetParentPath(installationPath);
+                WriteTolog("GetInstallationPath -> path: " + installationPath);
+                return installationPath;
 
 
             }
@@ -484,8 +481,7 @@ namespace PcUninstaller
         private ClientPcConfiguration LoadConfig()
         {
 
-            string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
-            string newPath = GoBackInPath(3, configPath);
+            string newPath = GoBackInPath(3, AppDomain.CurrentDomain.BaseDirectory);
             newPath = Path.Combine(
                 newPath, rFUserData, "ClientPcConfiguration.cfg");
             var manager = new ClientPcConfigurationManager(new WindowsCredentialManagerHelper(), null);
@@ -543,7 +539,7 @@ namespace PcUninstaller
         {
             rightClickMenuPath = Path.Combine(InstallationLocation, "ShellContextMenu.dll");
             fileLockOverlayPath = Path.Combine(InstallationLocation, "FileIconOverlayHandler.dll");
-            fileLockSharShellPath = Path.Combine(InstallationLocation, "SharpShell.dll");
+            sharpShellPath = Path.Combine(InstallationLocation, "SharpShell.dll");
             WriteTolog("RemoveClientFiles-> Remove Extension file");
             WriteTolog("Remove Extension files-> Uninstall RightClickMenu from Reg");
             UninstallMenu();
@@ -553,8 +549,8 @@ namespace PcUninstaller
             DeleteExplorerExtensionsFile(rightClickMenuPath);
             WriteTolog("Deleting Extensions Files, path " + fileLockOverlayPath);
             DeleteExplorerExtensionsFile(fileLockOverlayPath);
-            WriteTolog("Deleting Extensions Files, path " + fileLockSharShellPath);
-            DeleteExplorerExtensionsFile(fileLockSharShellPath);
+            WriteTolog("Deleting Extensions Files, path " + sharpShellPath);
+            DeleteExplorerExtensionsFile(sharpShellPath);
 
         }
 
@@ -570,7 +566,7 @@ namespace PcUninstaller
                         && !file.Equals(
                             this.fileLockOverlayPath) 
                             && !file.Equals(
-                                this.fileLockSharShellPath))
+                                this.sharpShellPath))
                     {
                         try
                         {
@@ -868,12 +864,12 @@ namespace PcUninstaller
 
             try
             {
-                RegistryKey disPlayReq = Registry.CurrentUser.OpenSubKey(displayNameKey, true);
-                if (disPlayReq != null)
+                RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(displayNameKey, true);
+                if (uninstallKey != null)
                 {
                     // Throws if DisplayName is absent. The catch then skips both the desktop and
                     // the Links shortcut.
-                    string displayName = disPlayReq.GetValue("DisplayName").ToString();
+                    string displayName = uninstallKey.GetValue("DisplayName").ToString();
                     WriteTolog("RemoveShortCuts at: Desktop  path: " + displayName);
                     if (!String.IsNullOrEmpty(displayName))
                     {
@@ -1114,16 +1110,16 @@ namespace PcUninstaller
         {
 
             WriteTolog($"--- DeleteRegistrySubKeyTree: Deleting {subKey} from {key}");
-            using (RegistryKey currentUser = Registry.LocalMachine.OpenSubKey(key, true))
+            using (RegistryKey parentKey = Registry.LocalMachine.OpenSubKey(key, true))
             {
-                if (currentUser != null)
+                if (parentKey != null)
                 {
                     WriteTolog($"--- Opened key {key}");
-                    string[] subKeys = currentUser.GetSubKeyNames();
+                    string[] subKeys = parentKey.GetSubKeyNames();
                     if (subKeys.Contains(subKey))
                     {
                         WriteTolog($"--- Key {key} contains subKey {subKey}");
-                        currentUser.DeleteSubKeyTree(subKey);
+                        parentKey.DeleteSubKeyTree(subKey);
                         WriteTolog("--- subKey deleted");
                     }
                     // This line is also logged after a successful delete.
@@ -1457,26 +1453,26 @@ namespace PcUninstaller
 
         private void SelfDelete()
         {
-            ProcessStartInfo Info = new ProcessStartInfo();
+            ProcessStartInfo startInfo = new ProcessStartInfo();
 
             if (arguments.ContainsKey("/abort"))
             {
                 WriteTolog("SelfDelete-> This is a abort: PcUninstaller marked for self Delete");
                 // choice waits 3 seconds before deleting, giving this process time to exit. For an
                 // abort only uninstall.exe is deleted; otherwise the whole installation folder.
-                Info.Arguments = "/C choice /C Y /N /D Y /T 3 & Del \"" + Path.Combine(InstallationLocation, @"FirstTime\uninstall.exe") + "\"";
+                startInfo.Arguments = "/C choice /C Y /N /D Y /T 3 & Del \"" + Path.Combine(InstallationLocation, @"FirstTime\uninstall.exe") + "\"";
             }
             else
             {
-                Info.Arguments = "/C choice /C Y /N /D Y /T 3 & rd /s /q \"" + InstallationLocation + "\"";
+                startInfo.Arguments = "/C choice /C Y /N /D Y /T 3 & rd /s /q \"" + InstallationLocation + "\"";
                 WriteTolog("SelfDelete-> Deleting InstallationLocation...");
 
             }
 
-            Info.WindowStyle = ProcessWindowStyle.Hidden;
-            Info.CreateNoWindow = true;
-            Info.FileName = "cmd.exe";
-            Process.Start(Info);
+            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            startInfo.CreateNoWindow = true;
+            startInfo.FileName = "cmd.exe";
+            Process.Start(startInfo);
             WriteTolog("SelfDelete-> Deleted Uninstaller or InstallationLocation");
         }
 
