@@ -13,7 +13,7 @@ namespace PcUninstaller
 
         private bool RestartAsAdmin(string argumentString)
         {
-            bool cancelled = true;
+            bool notCancelled = true;
             var exeName = new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
             // The "runas" verb only asks for elevation through the shell, so UseShellExecute must
             // stay true.
@@ -37,10 +37,10 @@ namespace PcUninstaller
                 // Operation was canceled by the user.
                 if (ex.NativeErrorCode == 1223)
                 {
-                    cancelled = false;
+                    notCancelled = false;
                 }
             }
-            return cancelled;
+            return notCancelled;
         }
 
         public void RunActionAsAdmin(string argumentString, Action action, string restartMessage)

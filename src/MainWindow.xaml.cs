@@ -31,7 +31,7 @@ namespace PcUninstaller
 
                 UninstallerButton.Content = uninstall.GetText("l_Uninstall");
 
-                DisplayTest2.Text = uninstall.GetText("l_UninstallMessage");
+                DisplayText2.Text = uninstall.GetText("l_UninstallMessage");
 
                 var commandLineArgs = Environment.GetCommandLineArgs();
                 // Exact, case-sensitive match: "/s" hides the window and uninstalls immediately,
@@ -61,7 +61,7 @@ namespace PcUninstaller
                     {
                         uninstall.Uninstall();
 
-                        DisplayTest2.Text = uninstall.GetText("l_UninstalledSuccess");
+                        DisplayText2.Text = uninstall.GetText("l_UninstalledSuccess");
 
                         buttonActionIsUninstall = false;
                         UninstallerButton.Content = uninstall.GetText("lbl_ok");
@@ -96,7 +96,7 @@ namespace PcUninstaller
                 return null;
             }
 
-            byte[] ba = null;
+            byte[] assemblyBytes = null;
             var buffer = new byte[16 * 1024];
 
             using (stream)
@@ -110,10 +110,10 @@ namespace PcUninstaller
                     ms.Write(buffer, 0, read);
                 }
 
-                ba = ms.ToArray();
+                assemblyBytes = ms.ToArray();
             }
 
-            return Assembly.Load(ba);
+            return Assembly.Load(assemblyBytes);
         }
 
         #region InitializeUninstall methods
@@ -170,7 +170,7 @@ namespace PcUninstaller
 
             // Stays true unless the .ico converts; the PNG is only a fallback when the icon is
             // missing or fails.
-            var ok = true;
+            var usePngIcon = true;
 
             if (File.Exists(icoPath))
             {
@@ -184,7 +184,7 @@ namespace PcUninstaller
                         var stream = new MemoryStream();
                         bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
                         Icon = BitmapFrame.Create(stream);
-                        ok = false;
+                        usePngIcon = false;
                     }
                 }
                 catch (Exception)
@@ -193,7 +193,7 @@ namespace PcUninstaller
                 }
             }
 
-            if (ok && File.Exists(pngIconPath))
+            if (usePngIcon && File.Exists(pngIconPath))
             {
                 Icon = BitmapFrame.Create(new Uri(pngIconPath));
             }
