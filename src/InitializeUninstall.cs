@@ -967,7 +967,7 @@ namespace PcUninstaller
                                     var value = subRegKey.GetValue(valueName);
                                     // Any mount point that has a string value equal to the
                                     // client's NetName is deleted as a whole.
-                                    if (value is string && (string)value == this._configurationManager.Configuration.NetName)
+                                    if (value is string text && text == this._configurationManager.Configuration.NetName)
                                     {
                                         mountPoint.DeleteSubKeyTree(subkey);
                                         break;
